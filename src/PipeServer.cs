@@ -78,11 +78,11 @@ namespace com.peldavik.fp.Pipeline
         /// 消息派发
         /// </summary>
         /// <param name="message"></param>
-        private void DispatchMessage(string message)
+        private Task DispatchMessage(string message)
         {
-            // Subscribers run on a background task, so OnRequest can rebuild the pipe without
-            // waiting for them.
-            Task.Factory.StartNew(() =>
+            // Subscribers run on a background task, and OnRequest waits for it, and for the
+            // logging of their exception, before it rebuilds the pipe.
+            return Task.Factory.StartNew(() =>
             {
                 OnPipeMessage?.Invoke(message);
             }).ContinueWith(t =>
@@ -105,8 +105,9 @@ namespace com.peldavik.fp.Pipeline
         /// <param name="message"></param>
         public void ResponseToClient(string message)
         {
-            // Uses whichever instance pipeServer holds at the moment of the call, and OnRequest
-            // replaces that instance after each message is read.
+            // Uses the instance that pipeServer holds, which OnRequest replaces only after the
+            // OnPipeMessage subscribers have run, so their answer reaches the client that sent the
+            // message.
             PipeProtocolString response = new PipeProtocolString(pipeServer);
             response.ResponseString(message);
         }
@@ -122,7 +123,7 @@ namespace com.peldavik.fp.Pipeline
                 PipeProtocolString protocolString = new PipeProtocolString(pipeStream);
                 // Blocks this callback until the client's whole message has arrived.
                 string inMessage = protocolString.ReadString();
-                DispatchMessage(inMessage);
+                DispatchMessage(inMessage).Wait();
                 //close and build new pipe
                 pipeServer.Close();
 
