@@ -4,7 +4,6 @@
  * the temp folder, and each write goes out as one message: its length in four bytes, then its
  * bytes.
  */
-using System.IO;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
