@@ -33,7 +33,7 @@ namespace com.peldavik.fp.Pipeline
             try {
                 //默认超时时间为10秒
 
-                NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                using NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 if(!pipeClient.IsConnected) {
                     // Connect throws TimeoutException after timeOut milliseconds (10000 by
                     // default); the catch below swallows only that exception, so OnResponse is not

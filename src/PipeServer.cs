@@ -4,8 +4,8 @@
  * asynchronous wait. OnRequest then reads the message, dispatches it, closes that instance, and
  * builds and waits on a fresh one, so listening continues after each message. The pipeServer field
  * is shared by these steps, Stop and ResponseToClient, and it is replaced after every request.
- * Subscriber exceptions are logged with the innermost stack trace, while errors in listening are
- * swallowed.
+ * Subscriber exceptions are logged with the innermost stack trace. A failed Listen throws to its
+ * caller, while a failed connection ends only itself and listening goes on until Stop.
  */
 using com.peldavik.fp.Pipeline.Extensions;
 using NLog;
@@ -32,6 +32,11 @@ namespace com.peldavik.fp.Pipeline
 
         private NamedPipeServerStream pipeServer;
 
+        /// <summary>
+        /// Held by Stop and by OnRequest while it replaces the pipe, so that Stop is never undone.
+        /// </summary>
+        private readonly object sync = new object();
+
         private NamedPipeServerStream BuildPipeServer(string pipeName)
         {
             // A limit of one instance per pipe name means the previous instance must be closed
@@ -49,8 +54,10 @@ namespace com.peldavik.fp.Pipeline
         public void Stop()
         {
             // Call only after Listen, because pipeServer is unset before that.
-            pipeServer.Close();
-            pipeServer = null;
+            lock(sync) {
+                pipeServer.Close();
+                pipeServer = null;
+            }
         }
 
         /// <summary>
@@ -59,8 +66,7 @@ namespace com.peldavik.fp.Pipeline
         /// <param name="pipeName"></param>
         public void Listen(string pipeName)
         {
-            // Any error creating the pipe or starting the wait is swallowed, so a failed Listen is
-            // silent.
+            // Any error creating the pipe or starting the wait reaches the caller.
             try {
                 _pipeName = pipeName;
                 pipeServer = BuildPipeServer(pipeName);
@@ -70,7 +76,7 @@ namespace com.peldavik.fp.Pipeline
                     OnRequest(iar);
                 }, pipeServer);
             } catch(Exception) {
-                //ignore
+                throw;
             }
         }
 
@@ -124,19 +130,32 @@ namespace com.peldavik.fp.Pipeline
                 // Blocks this callback until the client's whole message has arrived.
                 string inMessage = protocolString.ReadString();
                 DispatchMessage(inMessage).Wait();
-                //close and build new pipe
-                pipeServer.Close();
+                lock(sync) {
+                    //close and build new pipe
+                    pipeServer.Close();
 
-                pipeServer = null;
-                // A fresh instance is needed because the closed one cannot accept another
-                // connection.
-                pipeServer = BuildPipeServer(_pipeName);
-                pipeServer.BeginWaitForConnection(iar1 =>
-                {
-                    OnRequest(iar1);
-                }, pipeServer);
+                    pipeServer = null;
+                    // A fresh instance is needed because the closed one cannot accept another
+                    // connection.
+                    pipeServer = BuildPipeServer(_pipeName);
+                    pipeServer.BeginWaitForConnection(iar1 =>
+                    {
+                        OnRequest(iar1);
+                    }, pipeServer);
+                }
             } catch {
-                //ignore
+                // A failed wait or read ends only this connection, so unless Stop has run, listen
+                // again; a failure there has no caller to reach.
+                try {
+                    lock(sync) {
+                        if(pipeServer != null) {
+                            pipeServer.Close();
+                            Listen(_pipeName);
+                        }
+                    }
+                } catch {
+                    //ignore
+                }
             }
         }
     }

@@ -22,11 +22,16 @@ namespace System.IO.Pipes
         }
 
         /// <summary>
-        /// Closing the pipe while it waits makes EndWaitForConnection throw.
+        /// Closing the pipe while it waits makes EndWaitForConnection throw. Once a client is
+        /// connected the instance takes no other, so a later client waits for the next instance.
         /// </summary>
         public IAsyncResult BeginWaitForConnection(AsyncCallback callback, object state)
         {
-            Task wait = Task.Factory.StartNew(_ => Attach(listener.Accept()), state, TaskCreationOptions.LongRunning);
+            Task wait = Task.Factory.StartNew(_ =>
+            {
+                Attach(listener.Accept());
+                listener.Dispose();
+            }, state, TaskCreationOptions.LongRunning);
             wait.ContinueWith(t => callback?.Invoke(t));
             return wait;
         }
