@@ -67,17 +67,13 @@ namespace com.peldavik.fp.Pipeline
         public void Listen(string pipeName)
         {
             // Any error creating the pipe or starting the wait reaches the caller.
-            try {
-                _pipeName = pipeName;
-                pipeServer = BuildPipeServer(pipeName);
-                //开启一个异步线程监听命名管道的数据
-                pipeServer.BeginWaitForConnection(iar =>
-                {
-                    OnRequest(iar);
-                }, pipeServer);
-            } catch(Exception) {
-                throw;
-            }
+            _pipeName = pipeName;
+            pipeServer = BuildPipeServer(pipeName);
+            //开启一个异步线程监听命名管道的数据
+            pipeServer.BeginWaitForConnection(iar =>
+            {
+                OnRequest(iar);
+            }, pipeServer);
         }
 
         /// <summary>
