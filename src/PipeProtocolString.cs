@@ -84,8 +84,7 @@ namespace com.peldavik.fp.Pipeline
         public void ResponseString(string message)
         {
             // On a client stream the call does nothing.
-            if(pipeStream is NamedPipeServerStream) {
-                NamedPipeServerStream serverStream = (NamedPipeServerStream)pipeStream;
+            if(pipeStream is NamedPipeServerStream serverStream) {
                 ResponseText responseText = new ResponseText(this, message);
                 serverStream.RunAsClient(responseText.Response);
             }
